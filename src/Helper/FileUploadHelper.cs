@@ -51,7 +51,7 @@ namespace CounsellorBL.Helper
         /// <param name="o_lRes">檔案的完整目錄位置</param>
         /// <param name="i_sfolderpath">基本目錄下的子資料夾名稱，null表示使用i_crm.module</param>
         /// <returns></returns>
-        public string UploadFile(CRequestMessage i_crm, out List<tb_sys_uploadlog> o_lRes, string i_sfolderpath)
+        public string UploadFile(CRequestMessage i_crm, out List<tb_sys_uploadlog> o_lRes, string i_sfolderpath = null)
         {
             o_lRes = null;
             if (null == i_crm)

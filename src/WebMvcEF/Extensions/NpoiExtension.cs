@@ -451,7 +451,7 @@ namespace WebMvcEF.Extensions
                 short lastCellNum = row.LastCellNum;
                 for (int i = 0; i < lastCellNum; i++)
                 {
-                    int width = sheet.GetColumnWidth(i);
+                    double width = sheet.GetColumnWidth(i);
                     // Any merge starting on this row widens every cell in it from the current
                     // column to the merge's last column, whatever its first column.
                     for (int j = 0; j < sheet.NumMergedRegions; j++)
