@@ -647,7 +647,7 @@ namespace CounsellorBL
 				}
 			}
 
-			o_sFilePath = sFolderPath + sFileName;
+			o_sFilePath = Path.Combine(sFolderPath ?? "", sFileName ?? "");
 
 			return result;
 		}
@@ -660,11 +660,11 @@ namespace CounsellorBL
 
 		public static Dictionary<string, object> getToExcelData(JArray i_jaData)
 		{
-			var dicReData = i_jaData?.ToObject<Dictionary<string, object>>();
+			var dicReData = i_jaData?.FirstOrDefault()?.ToObject<Dictionary<string, object>>();
 
 			if (dicReData != null && dicReData.Any())
 			{
-				foreach (Dictionary<string, object> d in i_jaData.ToObject<List<Dictionary<string, object>>>())
+				foreach (Dictionary<string, object> d in i_jaData.ToObject<List<Dictionary<string, object>>>().Skip(1))
 				{
 					foreach (var key in d.Keys)
 					{

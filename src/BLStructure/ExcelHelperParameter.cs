@@ -31,7 +31,7 @@ namespace CounsellorBL.BLStructure
         public Dictionary<string, DE_Translate> TraslateMap { get; private set; } =
             new Dictionary<string, DE_Translate>();
 
-        public List<Dictionary<string, object>> HeaderMappingData { get; private set; }
+        public List<Dictionary<string, object>> HeaderMappingData { get; private set; } = new List<Dictionary<string, object>>();
         public string SheetName { get; set; }
     }
 }

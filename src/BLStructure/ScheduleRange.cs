@@ -23,7 +23,7 @@ namespace CounsellorBL.BLStructure
             string sResult = null;
             int nDefaultLogRange = 14;
             if (null == SystemSettingHelper.GetSetting("LOG_RANGE", out var tbSetting))
-                if (Int32.TryParse(tbSetting.key_value, out int nRange))
+                if (Int32.TryParse(tbSetting?.key_value, out int nRange))
                     nDefaultLogRange = nRange;
             DateTime dtNow = DateTime.Now.Date;
             DateTime dtMin = dtNow.AddDays(-1 * nDefaultLogRange);

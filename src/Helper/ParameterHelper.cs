@@ -29,8 +29,6 @@ namespace CounsellorBL.Helper
             qje_p.table = "EnterprizeV4.tb_sys_param";
             qje_p.displaycols = EntityBase.GetAllColumnName(typeof(tb_sys_param));
             qje_p.wherecols = WhereNode.GenNode<tb_sys_param>(f => f.status_flag == 1);
-            // A left join keeps every active param row even when the catalog filter finds no
-            // match, so the catalog condition does not narrow the result by itself.
             qje_p.jointype = "LEFT JOIN";
             qje_p.jointable = qje_psc;
             // Joins param.paramcatalog to paramcatalog.uid.

@@ -7,6 +7,9 @@ namespace CounsellorBL.Helper
 {
     public static class PhoneMessageSenderHelper
     {
+        // The gateway's address, from the SMSURL setting.
+        private static string _sGateway => CustomizeDBMgr.SettingData.ContainsKey("SMSURL") ? CustomizeDBMgr.SettingData["SMSURL"] : "https://api.kotsms.com.tw/";
+
         /// <summary>
         /// Always returns null; the gateway's raw reply is handed back through o_sServerResult for
         /// the caller to read.
@@ -21,7 +24,7 @@ namespace CounsellorBL.Helper
                 // code page 950, which needs that encoding to be registered on .NET Core or
                 // GetEncoding throws.
                 string sAddr =
-                    string.Format(CultureInfo.CurrentCulture, "https://api.kotsms.com.tw/kotsmsapi-1.php" +
+                    string.Format(CultureInfo.CurrentCulture, _sGateway + "kotsmsapi-1.php" +
                                                               "?username={0}" +
                                                               "&password={1}" +
                                                               "&dstaddr={2}" +
@@ -42,7 +45,7 @@ namespace CounsellorBL.Helper
                 // i_kmsgid is appended raw after "&", so the caller must pass it already shaped as
                 // a name=value pair and encoded.
                 string sAddr =
-                    string.Format(CultureInfo.CurrentCulture, "https://api.kotsms.com.tw/msgstatus.php?username=" + HttpUtility.UrlEncode(i_sAccount) + "&password=" +
+                    string.Format(CultureInfo.CurrentCulture, _sGateway + "msgstatus.php?username=" + HttpUtility.UrlEncode(i_sAccount) + "&password=" +
                                                               HttpUtility.UrlEncode(i_sPass) + "&" + i_kmsgid);
                 var str = wc.DownloadString(sAddr);
                 o_sServerResult = str;

@@ -26,11 +26,11 @@ namespace WebMvcEF.Extensions
             string result = null;
             if (report != null)
             {
-                var templatePath = string.Format(CultureInfo.CurrentCulture, "App_Data\\{0}.xlsx", templateName);
+                var templatePath = Path.Combine("App_Data", templateName + ".xlsx");
                 var workbook = LoadWorkbook(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, templatePath));
                 // The stamp uses hh, a 12-hour clock, so reports made twelve hours apart in the
                 // same day get the same name and the later one overwrites the earlier.
-                result = string.Format(CultureInfo.CurrentCulture, "temp\\uploads\\{0}{1}.xlsx", templateName, DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.CurrentCulture));
+                result = Path.Combine("temp", "uploads", templateName + DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.CurrentCulture) + ".xlsx");
 
                 // Only the first sheet of the template is passed to the callback.
                 report.Invoke(workbook.GetSheetAt(0));
