@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -67,7 +68,7 @@ namespace CounsellorBL
 				crmResult = svc.CheckTokenWithCRequestMessage(crm, out _);
 				if (crmResult.result == EResponseResult.ER_OK)
 				{
-					crm.customparam ??= new System.Collections.Generic.Dictionary<string, object>();
+					crm.customparam ??= new Dictionary<string, object>();
 					crm.customparam["sessionuser"] = crmResult.param["sessionuser"];
 					crmResult = null;
 				}

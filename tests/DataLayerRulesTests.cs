@@ -88,23 +88,6 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
-		public void EditCommandsRunInOneTransactionThatStopsAtTheFirstFailure()
-		{
-			string sFirst = Guid.NewGuid().ToString();
-			string sLast = Guid.NewGuid().ToString();
-			var lCmds = new List<Command>()
-			{
-				Command.SetupInsertCmd(new tb_sys_org() { uid = sFirst }),
-				Command.SetupInsertCmd(new tb_sys_org() { uid = sFirst }),
-				Command.SetupInsertCmd(new tb_sys_org() { uid = sLast }),
-			};
-			Assert.Equal(1, ArsenalDBMgr.GetInst(lCmds[0]).RunEditCmds(lCmds));
-			Assert.Equal(new[] { true, false, true }, lCmds.Select(f => f.IsSuccess));
-			Assert.Equal("23505", DBService.GetLastErrorCode(lCmds));
-			Assert.Empty(Sql("SELECT 1 FROM tb_sys_org WHERE uid IN (@p0, @p1)", sFirst, sLast));
-		}
-
-		[Fact]
 		public void QueryResponseFlattensTheFirstTable()
 		{
 			var dt = new DataTable();

@@ -117,6 +117,16 @@ namespace BackEnd.Tests
 		}
 
 		[Fact]
+		public void AFailedBatchIsRolledBackAndAnswersTheDatabasesError()
+		{
+			string sUid = Guid.NewGuid().ToString();
+			JObject jo = post("/FileUploadService/Create", "{token:'{0}', module:'dup', param:{add_master:[{data:{uid:'" + sUid + "', name:'first'}}, {data:{uid:'" + sUid + "', name:'second'}}]}}", NewSession(DateTime.Now));
+			Assert.Equal("23505", (string)jo["message"]);
+			Assert.Contains("tb_sys_uploadlog_pkey", (string)jo["param"]["error_description"], StringComparison.Ordinal);
+			Assert.Empty(Sql("SELECT 1 FROM tb_sys_uploadlog WHERE uid = @p0", sUid));
+		}
+
+		[Fact]
 		public void UploadWritesTheFilesAndLogsThem()
 		{
 			JObject jo = post("/FileUploadService/Upload", "{module:'upload', param:{files:[{name:'a.txt', bstring:'data:text/plain;base64,aGVsbG8='}]}}");
