@@ -1682,7 +1682,7 @@ namespace CounsellorBL
 							{
 								Directory.CreateDirectory(sFullPathFolder);
 							}
-							var sFullPath = Path.Combine(sFullPathFolder, string.Format(CultureInfo.CurrentCulture, "{0}{1}", DateTime.Now.ToString("yyyyMMddHHMMssfff", CultureInfo.CurrentCulture), Path.GetExtension(uf["name"].ToString())));
+							var sFullPath = Path.Combine(sFullPathFolder, string.Format(CultureInfo.CurrentCulture, "{0}{1}", DateTime.Now.ToString("yyyyMMddHHmmssfff", CultureInfo.CurrentCulture), Path.GetExtension(uf["name"].ToString())));
 							File.WriteAllBytes(sFullPath, bFile);
 							bc.FilePath = sFullPath;
 
@@ -2335,7 +2335,7 @@ namespace CounsellorBL
 		protected static string generateUploadFolderName(CRequestMessage i_crmInput)
 		{
 			if (i_crmInput != null)
-				return string.Format(CultureInfo.CurrentCulture, "{0}_{1}", (i_crmInput.customparam["sessionuser"] as tb_sys_session).update_user_uid, DateTime.Now.ToString("yyyyMMddHHMMssfff", CultureInfo.CurrentCulture));
+				return string.Format(CultureInfo.CurrentCulture, "{0}_{1}", (i_crmInput.customparam["sessionuser"] as tb_sys_session).update_user_uid, DateTime.Now.ToString("yyyyMMddHHmmssfff", CultureInfo.CurrentCulture));
 			return "msg.param_not_expected";
 		}
 

@@ -40,6 +40,7 @@ namespace CounsellorBL
 
 			ServiceBase.ControllData = new ControllDataPack() { ServiceProvider = app.Services };
 			ServiceBase.RootPath = AppDomain.CurrentDomain.BaseDirectory;
+			Directory.CreateDirectory(Path.Combine(ServiceBase.RootPath, "temp", "uploads"));
 			new TestService().Fix();
 
 			app.MapPost("/{service}/{method}", (Func<HttpContext, string, string, Task<IResult>>)handle);

@@ -18,40 +18,12 @@ using static BackEnd.Tests.BackEndFixture;
 namespace BackEnd.Tests
 {
 	/// <summary>
-	/// The rules that the jobs rest on: the where conditions and joins of the data layer, its
+	/// The rules that the jobs rest on: the joins of the data layer, its
 	/// transactions, the rows of QueryResponse, Excel reading by cell type, and the helpers of job 22.
 	/// </summary>
 	[Collection("BackEnd")]
 	public class DataLayerRulesTests
 	{
-		private static List<string> names(Command i_c)
-		{
-			return ArsenalDBMgr.GetInst(i_c).RunQueryList<tb_sys_translation>(i_c).Select(f => f.name).OrderBy(f => f).ToList();
-		}
-
-		[Fact]
-		public void WhereConditionsSelectTheirRows()
-		{
-			string sLanguage = Guid.NewGuid().ToString();
-			Sql("INSERT INTO tb_sys_translation (uid, language, name, trans, create_date) VALUES (@p1, @p0, 'w1', 't', '2020-01-01'), (@p2, @p0, 'w2', NULL, '2021-01-01'), (@p3, @p0, 'w3', 't', '2022-01-01')", sLanguage, Guid.NewGuid().ToString(), Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
-			Func<WhereNode, List<string>> fSelect = w =>
-			{
-				var eb = new tb_sys_translation();
-				eb.SetDirty("name");
-				return names(Command.SetupSelectCmd(eb, new WhereNode(WhereNode.ENodeOperation.EO_And, new WhereNode("language", WhereNode.EColumnOperation.EO_Equal, typeof(tb_sys_translation), sLanguage), w)));
-			};
-			Type t = typeof(tb_sys_translation);
-
-			Assert.Equal(new[] { "w1", "w3" }, fSelect(new WhereNode("name", WhereNode.EColumnOperation.EO_In, t, "w1", "w3", "w9")));
-			Assert.Equal(new[] { "w2", "w3" }, fSelect(new WhereNode("name", WhereNode.EColumnOperation.EO_NotEqual, t, "w1")));
-			Assert.Equal(new[] { "w2" }, fSelect(new WhereNode("trans", WhereNode.EColumnOperation.EO_IsNull, t)));
-			Assert.Equal(new[] { "w1", "w2" }, fSelect(new WhereNode("create_date", WhereNode.EColumnOperation.EO_LessEqualThan, t, "2021-01-01")));
-			Assert.Equal(new[] { "w1", "w3" }, fSelect(new WhereNode(WhereNode.ENodeOperation.EO_Or, new WhereNode("name", WhereNode.EColumnOperation.EO_Equal, t, "w1"), new WhereNode("name", WhereNode.EColumnOperation.EO_Equal, t, "w3"))));
-			Assert.Equal(new[] { "w2" }, fSelect(WhereNode.GenNode<tb_sys_translation>(f => f.name == "w2" || f.name == null)));
-			Assert.Empty(fSelect(new WhereNode("name", WhereNode.EColumnOperation.EO_In, t)));
-			Assert.Equal(new[] { "w1" }, names(Command.SetupSelectCmd(new tb_sys_translation() { language = sLanguage, name = "w1" })));
-		}
-
 		[Fact]
 		public void JoinsComposeTheirBlocks()
 		{

@@ -124,7 +124,6 @@ namespace BackEnd.Tests
 			var wb = new XSSFWorkbook();
 			wb.CreateSheet("report").CreateRow(0).CreateCell(0).SetCellValue("Total {0}");
 			save(wb, baseFile("App_Data", "monthly.xlsx"));
-			baseFile("temp", "uploads", "x");
 
 			string sResult = NpoiExtension.Report("monthly", s => s.Cell(0, 0).SetFormatValue(12));
 			Assert.StartsWith(Path.Combine("temp", "uploads", "monthly"), sResult, StringComparison.Ordinal);

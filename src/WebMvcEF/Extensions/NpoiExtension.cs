@@ -28,9 +28,7 @@ namespace WebMvcEF.Extensions
             {
                 var templatePath = Path.Combine("App_Data", templateName + ".xlsx");
                 var workbook = LoadWorkbook(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, templatePath));
-                // The stamp uses hh, a 12-hour clock, so reports made twelve hours apart in the
-                // same day get the same name and the later one overwrites the earlier.
-                result = Path.Combine("temp", "uploads", templateName + DateTime.Now.ToString("yyyyMMddhhmmss", CultureInfo.CurrentCulture) + ".xlsx");
+                result = Path.Combine("temp", "uploads", templateName + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.CurrentCulture) + ".xlsx");
 
                 // Only the first sheet of the template is passed to the callback.
                 report.Invoke(workbook.GetSheetAt(0));
