@@ -882,6 +882,7 @@ namespace CounsellorBL
 					crmReqult = new CSuccessResponseMessage(null, i_crmInput);
 				}
 			}
+			dbReault.aiDB.CloseManualTrans(dbReault);
 			return crmReqult;
 		}
 
@@ -918,6 +919,7 @@ namespace CounsellorBL
 				{
 					ai.Rollback(dbReault);
 				}
+				dbReault.aiDB.CloseManualTrans(dbReault);
 				reResult = new CErrorResponseMessage(msg, i_crmInput);
 			}
 			else
@@ -953,7 +955,7 @@ namespace CounsellorBL
 				if (msg == null)
 				{
 					ai = ArsenalDBMgr.GetInst(lcs[0], GetDefaultSystemColumnInfo());
-					var iaffect = ai.RunEditCmds(lcs);
+					var iaffect = ai.RunEditCmds(lcs, dbReault);
 					msg = GetLastErrorCode(lcs);
 
 					if (msg == null && iaffect != lcs.Count)
@@ -971,6 +973,7 @@ namespace CounsellorBL
 				{
 					ai.Rollback(dbReault);
 				}
+				dbReault.aiDB.CloseManualTrans(dbReault);
 
 				reResult = new CErrorResponseMessage(msg, i_crmInput);
 			}

@@ -32,14 +32,15 @@ namespace CounsellorBL
         /// </summary>
         protected virtual string fetchMasterUIDFromCommand(Dictionary<string, object> i_dicData)
         {
-            // Null when the row lacks the master column, so that row adds no master update.
+            // Null when the row lacks the master column or holds no value in it, so that row adds no
+            // master update.
             string sMstUID = null;
             if (i_dicData != null &&
                 i_dicData.ContainsKey(DetailColumnNameToMasterUID))
             {
                 // Any value type is turned into its string form, so numeric or Guid keys still
                 // match.
-                sMstUID = i_dicData[DetailColumnNameToMasterUID].ToString();
+                sMstUID = i_dicData[DetailColumnNameToMasterUID]?.ToString();
             }
             return sMstUID;
         }
@@ -83,9 +84,8 @@ namespace CounsellorBL
                     Dictionary<string, object> dicWhere = (dicRow["wheredata"] as JToken).ToObject<Dictionary<string, object>>();
                     if (!dicWhere.ContainsKey("uid"))
                     {
-                        // A wheredata row without uid stops the scan; already collected uids are
-                        // still processed and the error code is returned with the commands built
-                        // so far.
+                        // A wheredata row without uid stops the scan; the error code is returned
+                        // and no detail uid is looked up.
                         sErrcode = "msg.param_not_expected";
                         break;
                     }
@@ -106,7 +106,7 @@ namespace CounsellorBL
             }
 
             // 一次所有可能的WHERE條件
-            if (lsUIDCollection.Any())//delete, update
+            if (sErrcode == null && lsUIDCollection.Any())//delete, update
             {
                 // One IN query covers every detail uid, so the database is hit once however many
                 // rows arrive.
@@ -126,8 +126,6 @@ namespace CounsellorBL
                 qjeDetail.joincols = generateMasterDetailJoinCondition();
                 qjeDetail.wherecols = node;
                 qjc.Add(qjeDetail);
-                // This overwrites any earlier wheredata error code, so a later successful query
-                // clears it.
                 sErrcode = DBService.MakeSelectJoinByBlocks(qjc, out Command cmd);
                 if (sErrcode != null)
                 {

@@ -151,6 +151,8 @@ namespace BackEnd.Tests
 			Assert.Equal("h2", Sql("SELECT lock_hostname FROM tb_sys_dblock WHERE lock_uid = @p0", sLock)[0][0]);
 			Assert.Equal("msg.dblock_datachanged", (string)post("/FileUploadService/DBLockRefresh", sHead + "{upd_master:[{wheredata:{lock_uid:'none'}, data:{}}]}}", sToken)["message"]);
 
+			Assert.Equal("msg.dblock_datachanged", (string)post("/FileUploadService/DBLockUnlock", sHead + "{del_master:[{wheredata:{lock_uid:'" + sLock + "'}}, {wheredata:{lock_uid:'none'}}]}}", sToken)["message"]);
+			Assert.Single(Sql("SELECT 1 FROM tb_sys_dblock WHERE lock_uid = @p0", sLock));
 			Assert.Equal("ER_OK", (string)post("/FileUploadService/DBLockUnlock", sHead + "{del_master:[{wheredata:{lock_uid:'" + sLock + "'}}]}}", sToken)["result"]);
 			Assert.Empty(Sql("SELECT 1 FROM tb_sys_dblock WHERE lock_uid = @p0", sLock));
 		}

@@ -113,9 +113,11 @@ namespace BackEnd.Tests
 			dtNew.Rows[1]["name"] = "changed";
 			dtNew.Rows.Add("u3", "n3");
 			Assert.Equal(new object[] { "u2", "u3" }, ExcelHelper.AddNewRow(dtNew, dtOld, DataRowComparer.Default).Select(f => f["uid"]));
+			dtNew.Rows[0]["name"] = DBNull.Value;
 			ExcelHelper.AddOrModifyRow(dtOld, dtNew, out List<DataRow> lAdd, out List<DataRow> lModify);
 			Assert.Equal("u3", Assert.Single(lAdd)["uid"]);
-			Assert.Equal("changed", Assert.Single(lModify)["name"]);
+			// A field emptied in the new rows keeps the old row.
+			Assert.Equal(new object[] { "n1", "changed" }, lModify.Select(f => f["name"]));
 		}
 
 		[Fact]
@@ -160,6 +162,19 @@ namespace BackEnd.Tests
 			Assert.True(sheet.GetRow(0).Height > iHeight);
 			sheet.AutoWidth();
 			Assert.True(sheet.GetColumnWidth(0) > 0);
+			ISheet sparse = new XSSFWorkbook().CreateSheet();
+			sparse.CreateRow(0).CreateCell(0).SetCellValue("x");
+			sparse.ClearRow(0, 2);
+			Assert.Null(sparse.GetRow(0));
+
+			// A template row with a cell never created between its first and last.
+			ISheet gaps = sheet.Workbook.CreateSheet("gaps");
+			ICellStyle cs = sheet.Workbook.CreateCellStyle();
+			gaps.CreateRow(0).CreateCell(0).SetCellValue("a");
+			gaps.GetRow(0).CreateCell(2).CellStyle = cs;
+			gaps.AutoHeight(0);
+			gaps.Fill(new[] { 1, 2 }, 0, RowHeight.Auto, (r, d) => r.GetCell(0).SetCellValue(d));
+			Assert.Equal(cs.Index, gaps.Cell(1, 2).CellStyle.Index);
 
 			Assert.Equal("SUM(INDIRECT(ADDRESS(1,1)&\":\"&ADDRESS(5,1)))", NpoiExtension.GenerateSumFormula(0, 0, 4, 0));
 			Assert.True(NpoiExtension.IsXlsx("XLSX"));
@@ -220,6 +235,15 @@ namespace BackEnd.Tests
 			Assert.Equal("temp", tb.key_value);
 			Assert.Equal("Uploads", SystemSettingHelper.FileFolder(SystemSettingHelper.EPath.EP_FILE));
 			Assert.Equal("temp", SystemSettingHelper.FileFolder(SystemSettingHelper.EPath.EP_FILETMP));
+			Sql("UPDATE tb_sys_system_setting SET name = 'UPLOAD_PATH off' WHERE name = 'UPLOAD_PATH'");
+			try
+			{
+				Assert.Null(SystemSettingHelper.FileFolder(SystemSettingHelper.EPath.EP_FILE));
+			}
+			finally
+			{
+				Sql("UPDATE tb_sys_system_setting SET name = 'UPLOAD_PATH' WHERE name = 'UPLOAD_PATH off'");
+			}
 			Assert.Equal(CustomizeDBMgr.SettingData["TOKEN_EXP_MINUTE"], TestService.GetSetting()["TOKEN_EXP_MINUTE"]);
 
 			string sCatalog = "catalog " + Guid.NewGuid();
@@ -259,6 +283,8 @@ namespace BackEnd.Tests
 			Sql("INSERT INTO tb_sys_uploadlog (uid, module, name, path) VALUES (@p0, 'm', 'f.txt', 'temp/f.txt')", sUid);
 			Assert.Null(DownloadHelper.GetFilePathByID(sUid, out tb_sys_uploadlog tb));
 			Assert.Equal(new[] { "f.txt", "temp/f.txt" }, new[] { tb.name, tb.path });
+			Assert.Equal("msg.param_not_expected", DownloadHelper.GetFilePathByID(Guid.NewGuid().ToString(), out tb));
+			Assert.Null(tb);
 		}
 
 		[Fact]

@@ -41,6 +41,10 @@ namespace CounsellorBL.Helper
             {
                 reErrStr = cmd.LastErrorCode;
             }
+            else if (dtbData.Count == 0)
+            {
+                reErrStr = "msg.param_not_expected";
+            }
             else
             {
                 ulReIns = dtbData[0];

@@ -250,7 +250,7 @@ namespace CounsellorBL.Helper
                         {
                             continue;
                         }
-                        if (drNew[dataColumn.ColumnName] == null && drOld[dataColumn.ColumnName] != null)
+                        if (drNew.IsNull(dataColumn.ColumnName) && !drOld.IsNull(dataColumn.ColumnName))
                         {
                             lSave.Add(drOld);
                             break;

@@ -122,6 +122,7 @@ namespace CounsellorBL.Helper
                         this.OriRequest = i_crmInput;
                         
                         ArsenalDBMgr.GetInst(cmds[0], this.GetDefaultSystemColumnInfo()).RunEditCmds(cmds);
+                        reErrorStr = GetLastErrorCode(cmds);
                     }
                 }
             }

@@ -178,11 +178,11 @@ namespace CounsellorBL.Helper
                 }
 
                 smtp.Send(email); //Send Mail                
-                email.Dispose();
                 Logger.Debug("MailHelper Send End");
             }
             finally
             {
+                email.Dispose();
                 smtp?.Dispose();
             }
             return reStr;

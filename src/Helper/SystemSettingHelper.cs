@@ -50,11 +50,9 @@ namespace CounsellorBL.Helper
         {
             string sResult = null;
             string sKey = EPath.EP_FILE == i_epType ? "UPLOAD_PATH" : "TEMP_PATH";
-            // A null error can still leave tbResult null when no row matched, and that would throw
-            // here.
             if (null == GetSetting(sKey, out var tbResult))
             {
-                sResult = tbResult.key_value;
+                sResult = tbResult?.key_value;
             }
 
             return sResult;

@@ -70,7 +70,7 @@ namespace WebMvcEF.Extensions
             var type = Path.GetExtension(path);
             // The file is opened before the type check, so a missing file throws even when the
             // extension would be rejected.
-            using var stream = new FileStream(path, FileMode.Open);
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read);
             if (type != null)
             {
                 type = type.TrimStart('.').ToLower(CultureInfo.CurrentCulture);
@@ -302,16 +302,16 @@ namespace WebMvcEF.Extensions
                     startNumber = targetRowNumber > 0 ? targetRowNumber : rowNumber + range;
                     // Breaks inside the source block are repeated once per copy, each range rows
                     // further down.
-                    IEnumerable<int> copiedBreaks = sheet.RowBreaks.Where(r => startNumber > r && r >= rowNumber);
+                    IEnumerable<int> copiedBreaks = sheet.RowBreaks.Where(r => rowNumber + range > r && r >= rowNumber);
                     IEnumerable<int> followingBreaks = sheet.RowBreaks.Where(r => r >= startNumber);
                     List<int> breaks = new List<int>();
                     foreach (var rowBreak in copiedBreaks)
                     {
                         for (int i = 1; i <= count; i++)
                         {
-                            // The i-th copy of a break at row r sits at r + range * i; e.g. r 5,
-                            // range 3, count 2 gives 8 and 11.
-                            int newBreak = rowBreak + range * i;
+                            // The i-th copy of a break at row r keeps its offset in the block; e.g.
+                            // r 5, rowNumber 5, range 3, count 2 and no target gives 8 and 11.
+                            int newBreak = startNumber + range * (i - 1) + rowBreak - rowNumber;
                             breaks.Add(newBreak);
                         }
                     }
@@ -376,9 +376,11 @@ namespace WebMvcEF.Extensions
             {
                 for (int i = 0; i < range; i++)
                 {
-                    // Rows are emptied one by one; GetRow may return null for a row that was never
-                    // created.
-                    sheet.RemoveRow(sheet.GetRow(rowNumber + i));
+                    // Rows are emptied one by one; a row that was never created is skipped.
+                    if (sheet.GetRow(rowNumber + i) != null)
+                    {
+                        sheet.RemoveRow(sheet.GetRow(rowNumber + i));
+                    }
                 }
                 // Without shift the rows are only emptied and merges, breaks and positions stay as
                 // they are.
@@ -449,13 +451,17 @@ namespace WebMvcEF.Extensions
                 short lastCellNum = row.LastCellNum;
                 for (int i = 0; i < lastCellNum; i++)
                 {
+                    // A cell that was never created adds no height.
+                    if (row.GetCell(i) == null)
+                    {
+                        continue;
+                    }
                     double width = sheet.GetColumnWidth(i);
-                    // Any merge starting on this row widens every cell in it from the current
-                    // column to the merge's last column, whatever its first column.
+                    // A merge starting at this cell widens it to the merge's last column.
                     for (int j = 0; j < sheet.NumMergedRegions; j++)
                     {
                         NPOI.SS.Util.CellRangeAddress mergedRegion = sheet.GetMergedRegion(j);
-                        if (mergedRegion != null && mergedRegion.FirstRow == rowNumber)
+                        if (mergedRegion != null && mergedRegion.FirstRow == rowNumber && mergedRegion.FirstColumn == i)
                         {
                             for (int k = i + 1; k <= mergedRegion.LastColumn; k++)
                             {
@@ -468,7 +474,7 @@ namespace WebMvcEF.Extensions
                     {
                         "\r\n"
                     }, StringSplitOptions.None);
-                    double fontHeight = row.Cells[i].CellStyle.GetFont(sheet.Workbook).FontHeight;
+                    double fontHeight = row.GetCell(i).CellStyle.GetFont(sheet.Workbook).FontHeight;
                     int byteCount = 0;
                     foreach (string s in lines)
                     {
@@ -534,9 +540,8 @@ namespace WebMvcEF.Extensions
             if (sheet != null && data != null)
             {
                 IRow sourceRow = sheet.GetRow(sourceRowNum);
-                // Styles are taken from the template row's existing cells in order, so they match
-                // column indexes only when that row has no gaps.
-                ICellStyle[] cellStyles = sourceRow.Cells.Select(x => x.CellStyle).ToArray();
+                // Styles are taken from the template row's existing cells by column; a gap gets none.
+                var cellStyles = sourceRow.Cells.ToDictionary(x => x.ColumnIndex, x => x.CellStyle);
                 short lastCellNum = sourceRow.LastCellNum;
                 // Rows from sourceRowNum up to endRow are recreated for the data items.
                 int endRow = sourceRowNum + data.Count();
@@ -559,7 +564,7 @@ namespace WebMvcEF.Extensions
                         targetRow = sheet.CreateRow(current);
                         for (int i = 0; i < lastCellNum; i++)
                         {
-                            targetRow.CreateCell(i).CellStyle = cellStyles[i];
+                            targetRow.CreateCell(i).CellStyle = cellStyles.GetValueOrDefault(i);
                         }
                     }
                     else
