@@ -45,7 +45,7 @@ namespace CounsellorBL
 			// 無Map檔時, 用opms1的db connection建立typeconnect map, 之後可能會拿掉.
 			if (!Command.TypeConnectingMap.Any())
 			{
-	            var arreUID = CustomizeDBMgr.VirtualConnections;
+	            var dicConnections = CustomizeDBMgr.VirtualConnections;
 				ConcurrentDictionary<string, Assembly> dAll = AssemblyHelper.Load(Assembly.GetExecutingAssembly(), "SoldierData.dll");
 				if (dAll.Keys.Any())
 				{
@@ -53,14 +53,14 @@ namespace CounsellorBL
 					foreach (Type t in arrType)
 					{
 						var attrib = EntityUtil.GetClassAttribute<TableMiscAttribute>(t);
-						if (attrib != null && arreUID.ContainsKey(attrib.Data.TABLE_CATALOG))
+						if (attrib != null && dicConnections.ContainsKey(attrib.Data.TABLE_CATALOG))
 						{
 							var sKey = t.ToString();
 							lock (Command.TypeConnectingMap)
 							{
 								if (!Command.TypeConnectingMap.ContainsKey(sKey))
 								{
-									Command.TypeConnectingMap.TryAdd(t.ToString(), arreUID[attrib.Data.TABLE_CATALOG]);
+									Command.TypeConnectingMap.TryAdd(t.ToString(), dicConnections[attrib.Data.TABLE_CATALOG]);
 								}
 							}
 						}
@@ -131,9 +131,9 @@ namespace CounsellorBL
 						string key = "guest";
 						if (!(dic.ContainsKey(key)))
 						{
-							tb_sys_session ssGuset = _getQuestSession("Admin");
-							ssGuset.uid = "guest";
-							dic.TryAdd(key, ssGuset);
+							tb_sys_session ssGuest = _getGuestSession("Admin");
+							ssGuest.uid = "guest";
+							dic.TryAdd(key, ssGuest);
 						}
 						else
 						{
@@ -853,13 +853,13 @@ namespace CounsellorBL
 
 		public CResponseMessage DBlock(CRequestMessage i_crmInput)
 		{
-			var dbReault = GetManualTrans<tb_sys_system_setting>();
+			var mtTrans = GetManualTrans<tb_sys_system_setting>();
 			ArsenalInterface ai = null;
 			var msg = setupDBLockCommand(i_crmInput, out var lcs);
 			if (msg == null)
 			{
 				ai = ArsenalDBMgr.GetInst(lcs[0], GetDefaultSystemColumnInfo());
-				if (lcs.Count != ai.RunEditCmds(lcs, dbReault))
+				if (lcs.Count != ai.RunEditCmds(lcs, mtTrans))
 				{
 					msg = GetLastErrorCode(lcs);
 					if (msg == null)
@@ -867,28 +867,28 @@ namespace CounsellorBL
 				}
 			}
 
-			CResponseMessage crmReqult = null;
+			CResponseMessage crmResult = null;
 			if (ai != null)
 			{
 				if (msg != null)
 				{
-					ai.Rollback(dbReault);
-					crmReqult = new CErrorResponseMessage(msg, i_crmInput);
+					ai.Rollback(mtTrans);
+					crmResult = new CErrorResponseMessage(msg, i_crmInput);
 				}
 				else
 				{
-					ai.Commit(dbReault);
-					ai.CloseManualTrans(dbReault);
-					crmReqult = new CSuccessResponseMessage(null, i_crmInput);
+					ai.Commit(mtTrans);
+					ai.CloseManualTrans(mtTrans);
+					crmResult = new CSuccessResponseMessage(null, i_crmInput);
 				}
 			}
-			dbReault.aiDB.CloseManualTrans(dbReault);
-			return crmReqult;
+			mtTrans.aiDB.CloseManualTrans(mtTrans);
+			return crmResult;
 		}
 
 		public CResponseMessage DBLockRefresh(CRequestMessage i_crmInput)
 		{
-			var dbReault = GetManualTrans<tb_sys_dblock>();
+			var mtTrans = GetManualTrans<tb_sys_dblock>();
 			ArsenalInterface ai = null;
 			string msg;
 			if (i_crmInput == null)
@@ -903,7 +903,7 @@ namespace CounsellorBL
 				if (msg == null)
 				{
 					ai = ArsenalDBMgr.GetInst(lcs[0], GetDefaultSystemColumnInfo());
-					var iaffect = ai.RunEditCmds(lcs, dbReault);
+					var iaffect = ai.RunEditCmds(lcs, mtTrans);
 					msg = GetLastErrorCode(lcs);
 					if (msg == null && iaffect != lcs.Count)
 					{
@@ -917,20 +917,20 @@ namespace CounsellorBL
 			{
 				if (ai != null)
 				{
-					ai.Rollback(dbReault);
+					ai.Rollback(mtTrans);
 				}
-				dbReault.aiDB.CloseManualTrans(dbReault);
+				mtTrans.aiDB.CloseManualTrans(mtTrans);
 				reResult = new CErrorResponseMessage(msg, i_crmInput);
 			}
 			else
 			{
 				if (ai != null)
 				{
-					ai.Commit(dbReault);
+					ai.Commit(mtTrans);
 				}
 				if (ai != null)
 				{
-					ai.CloseManualTrans(dbReault);
+					ai.CloseManualTrans(mtTrans);
 				}
 				reResult = new CSuccessResponseMessage(null, i_crmInput);
 			}
@@ -939,7 +939,7 @@ namespace CounsellorBL
 
 		public CResponseMessage DBLockUnlock(CRequestMessage i_crmInput)
 		{
-			var dbReault = GetManualTrans<tb_sys_dblock>();
+			var mtTrans = GetManualTrans<tb_sys_dblock>();
 			ArsenalInterface ai = null;
 			string msg;
 			if (i_crmInput == null)
@@ -955,7 +955,7 @@ namespace CounsellorBL
 				if (msg == null)
 				{
 					ai = ArsenalDBMgr.GetInst(lcs[0], GetDefaultSystemColumnInfo());
-					var iaffect = ai.RunEditCmds(lcs, dbReault);
+					var iaffect = ai.RunEditCmds(lcs, mtTrans);
 					msg = GetLastErrorCode(lcs);
 
 					if (msg == null && iaffect != lcs.Count)
@@ -971,9 +971,9 @@ namespace CounsellorBL
 			{
 				if (ai != null)
 				{
-					ai.Rollback(dbReault);
+					ai.Rollback(mtTrans);
 				}
-				dbReault.aiDB.CloseManualTrans(dbReault);
+				mtTrans.aiDB.CloseManualTrans(mtTrans);
 
 				reResult = new CErrorResponseMessage(msg, i_crmInput);
 			}
@@ -981,11 +981,11 @@ namespace CounsellorBL
 			{
 				if (ai != null)
 				{
-					ai.Commit(dbReault);
+					ai.Commit(mtTrans);
 				}
 				if (ai != null)
 				{
-					ai.CloseManualTrans(dbReault);
+					ai.CloseManualTrans(mtTrans);
 				}
 				reResult = new CSuccessResponseMessage(null, i_crmInput);
 			}
@@ -1062,7 +1062,7 @@ namespace CounsellorBL
 		protected static Dictionary<string, List<checkDBLock>> getDBLockCheck(object i_oData, string i_sLockTableName, Dictionary<string, Dictionary<string, string>> i_dicTableColumnMapping = null)
 		{
 			var sDefaultColumn = "update_date";
-			Dictionary<string, List<checkDBLock>> dicReault = new Dictionary<string, List<checkDBLock>>();
+			Dictionary<string, List<checkDBLock>> dicResult = new Dictionary<string, List<checkDBLock>>();
 
 			if (i_oData is JArray arrData)
 			{
@@ -1085,10 +1085,10 @@ namespace CounsellorBL
 					ls.Add(new checkDBLock() { RowID = sRowUid, UpdateTime = sDateData });
 				}
 
-				dicReault.Add(i_sLockTableName, ls);
+				dicResult.Add(i_sLockTableName, ls);
 			}
 
-			return dicReault;
+			return dicResult;
 		}
 
 		protected CResponseMessage deleteOneTableRows<T>(CRequestMessage i_crmInput, string i_sLockTableName, Dictionary<string, Dictionary<string, string>> i_dicTableColumnMapping = null) where T : EntityBase, new()
@@ -1104,7 +1104,7 @@ namespace CounsellorBL
 		protected CResponseMessage deleteOneTableRowsHandler<T>(CRequestMessage i_crmInput, string i_Key, string i_sLockTableName, Dictionary<string, Dictionary<string, string>> i_dicTableColumnMapping = null) where T : EntityBase, new()
 		{
 			string sMsg = null;
-			CResponseMessage cReault = null;
+			CResponseMessage cResult = null;
 			if (i_crmInput == null)
 			{
 				sMsg = "msg.param_not_expected";
@@ -1127,21 +1127,21 @@ namespace CounsellorBL
 				lAll.Add(Command.SetupDeleteCmd(new WhereNode("uid", WhereNode.EColumnOperation.EO_In, t, sArgUids.ToArray())));
 
 				lAll.Add(generateDBUnlockCmdAll(i_crmInput));
-				cReault = checkDBLockAndRun(i_crmInput, dicArg, lAll, i_dicTableColumnMapping);
+				cResult = checkDBLockAndRun(i_crmInput, dicArg, lAll, i_dicTableColumnMapping);
 			}
 
 			if (sMsg != null)
 			{
-				cReault = new CErrorResponseMessage(sMsg, i_crmInput);
+				cResult = new CErrorResponseMessage(sMsg, i_crmInput);
 			}
 
-			return cReault;
+			return cResult;
 		}
 
 		protected CResponseMessage lockOneTableOneRow(CRequestMessage i_crmInput, string i_key, string i_sLockTableName, bool i_bUnlock = false, List<string> i_lsExceptTables = null, Dictionary<string, Dictionary<string, string>> i_dicTableColumnMapping = null)
 		{
 			string sMsg = null;
-			CResponseMessage cReault = null;
+			CResponseMessage cResult = null;
 			QueryResponse qRecord = null;
 			if (i_crmInput == null)
 			{
@@ -1209,17 +1209,17 @@ namespace CounsellorBL
 						{
 							{ i_sLockTableName ,getParam},
 						};
-						cReault = checkDBLockAndRun(i_crmInput, lCheck, lAll, i_dicTableColumnMapping);
+						cResult = checkDBLockAndRun(i_crmInput, lCheck, lAll, i_dicTableColumnMapping);
 
 						// 編輯紀錄可能需要回傳給傾聽者.
 						if (qRecord != null)
 						{
-							cReault.param.Add("Record", qRecord);
+							cResult.param.Add("Record", qRecord);
 
 							// "updatetype":{"update_date":"update_time","uid":"record_uid"}
 							if (i_dicTableColumnMapping != null)
 							{
-								cReault.param.Add("updatetype", i_dicTableColumnMapping[i_sLockTableName]);
+								cResult.param.Add("updatetype", i_dicTableColumnMapping[i_sLockTableName]);
 							}
 						}
 					}
@@ -1228,10 +1228,10 @@ namespace CounsellorBL
 
 			if (sMsg != null)
 			{
-				cReault = new CErrorResponseMessage(sMsg, i_crmInput);
+				cResult = new CErrorResponseMessage(sMsg, i_crmInput);
 			}
 
-			return cReault;
+			return cResult;
 		}
 
 		/// <summary>
@@ -1253,14 +1253,14 @@ namespace CounsellorBL
 				else
 				{
 					// 對每個存在的tables都找他的主體uid?
-					var tbWhrNode2Lsit = new List<WhereNode>();
+					var tbWhrNode2List = new List<WhereNode>();
 					foreach (string t in i_lsNotRemovedTables)
 					{
 						WhereNode tbWhrNode2r = new WhereNode("table_uid", WhereNode.EColumnOperation.EO_NotEqual, typeof(tb_sys_dblock), t);
-						tbWhrNode2Lsit.Add(tbWhrNode2r);
+						tbWhrNode2List.Add(tbWhrNode2r);
 					}
 
-					var tbWhrNode2 = new WhereNode(WhereNode.ENodeOperation.EO_And, tbWhrNode2Lsit.ToArray());
+					var tbWhrNode2 = new WhereNode(WhereNode.ENodeOperation.EO_And, tbWhrNode2List.ToArray());
 					tbWhrNode = new WhereNode(WhereNode.ENodeOperation.EO_And, tbWhrNode1, tbWhrNode2);
 				}
 				c = Command.SetupDeleteCmd(tbWhrNode);
@@ -1281,7 +1281,7 @@ namespace CounsellorBL
 		{
 			string sMsg = null;
 			CResponseMessage crResult = null;
-			var dbReault = this.GetManualTrans<tb_sys_dblock>();
+			var mtTrans = this.GetManualTrans<tb_sys_dblock>();
 
 			if (i_dicChecks == null)
 			{
@@ -1331,7 +1331,7 @@ namespace CounsellorBL
 							break;
 						}
 
-						var dbrs = ArsenalDBMgr.GetInst(cm, GetDefaultSystemColumnInfo()).RunQueryDataSet(cm, dbReault);
+						var dbrs = ArsenalDBMgr.GetInst(cm, GetDefaultSystemColumnInfo()).RunQueryDataSet(cm, mtTrans);
 						sMsg = GetLastErrorCode(cm);
 						if (sMsg != null)
 						{
@@ -1380,7 +1380,7 @@ namespace CounsellorBL
 						cmd.UseUpdateFor = true; // 比 RepeatableRead 更安全, 但會鎖table.
 
 						// 真正判定是否可以存檔的code.
-						var xdbrs = dbReault.aiDB.RunQueryDataSet(cmd, dbReault);
+						var xdbrs = mtTrans.aiDB.RunQueryDataSet(cmd, mtTrans);
 						sMsg = GetLastErrorCode(cmd);
 						if (sMsg == null)
 						{
@@ -1390,7 +1390,7 @@ namespace CounsellorBL
 							}
 							else
 							{
-								dbReault.aiDB.RunEditCmds(i_lcCmds, dbReault);
+								mtTrans.aiDB.RunEditCmds(i_lcCmds, mtTrans);
 								sMsg = GetLastErrorCode(i_lcCmds);
 								if (sMsg == null)
 								{
@@ -1404,15 +1404,15 @@ namespace CounsellorBL
 
 			if (sMsg != null)
 			{
-				dbReault.aiDB.Rollback(dbReault);
+				mtTrans.aiDB.Rollback(mtTrans);
 				crResult = new CErrorResponseMessage(sMsg, i_crmInput);
 			}
 			else
 			{
-				dbReault.aiDB.Commit(dbReault);
+				mtTrans.aiDB.Commit(mtTrans);
 			}
 
-			dbReault.aiDB.CloseManualTrans(dbReault);
+			mtTrans.aiDB.CloseManualTrans(mtTrans);
 			return crResult;
 		}
 
@@ -1523,7 +1523,7 @@ namespace CounsellorBL
 
 		public static string GetRealPropertyName(Type i_t, string i_sName)
 		{
-			string srean = null;
+			string sRealName = null;
 
 			if (i_t != null)
 			{
@@ -1536,7 +1536,7 @@ namespace CounsellorBL
 						{
 							if (a.Data.COLUMN_NAME == i_sName)
 							{
-								srean = pi.Name;
+								sRealName = pi.Name;
 								break;
 							}
 						}
@@ -1544,7 +1544,7 @@ namespace CounsellorBL
 				}
 			}
 
-			return srean;
+			return sRealName;
 		}
 
 		protected static List<Dictionary<string, object>> getQryParameterList(CRequestMessage i_crmInput)
@@ -1647,7 +1647,7 @@ namespace CounsellorBL
 			}
 			else
 			{
-				var lcsReault = new List<Command>();
+				var lcsResult = new List<Command>();
 				var dicData = new Dictionary<string, object>();
 
 				if (jdata == null)
@@ -1692,7 +1692,7 @@ namespace CounsellorBL
 							var uid = Guid.NewGuid().ToString();
 
 							// 把upload log insert加到db local list.
-							lcsReault.Add(Command.SetupInsertCmd(new tb_sys_uploadlog() { uid = uid, module = i_crmInput.module, name = uf["name"].ToString(), path = sFullPath.Substring(RootPath.Length) }));
+							lcsResult.Add(Command.SetupInsertCmd(new tb_sys_uploadlog() { uid = uid, module = i_crmInput.module, name = uf["name"].ToString(), path = sFullPath.Substring(RootPath.Length) }));
 							if (sb.Length == 0)
 							{
 								sb.Append(uid);
@@ -1761,7 +1761,7 @@ namespace CounsellorBL
 					}
 					else
 					{
-						lcCmds = lcsReault;
+						lcCmds = lcsResult;
 					}
 				}
 			}
@@ -1773,7 +1773,7 @@ namespace CounsellorBL
 		protected List<Command> getAddListCommand(CRequestMessage i_crmInput, object i_oAllItems, string i_sTbName, out string o_sMsg)
 		{
 			var sMsg = (string)null;
-			var lReult = new List<Command>();
+			var lResult = new List<Command>();
 			if (i_oAllItems is JArray)
 			{
 				foreach (JToken j in i_oAllItems as JArray)
@@ -1823,21 +1823,21 @@ namespace CounsellorBL
 
 						if (lcSaveLog != null)
 						{
-							lReult.Add(lcSaveLog);
+							lResult.Add(lcSaveLog);
 						}
 
 						if (lcAddCmds != null && lcAddCmds.Count > 0)
-							lReult.AddRange(lcAddCmds);
+							lResult.AddRange(lcAddCmds);
 
 						var lCmd = Command.SetupInsertCmd(eb);
 
-						lReult.Add(lCmd);
+						lResult.Add(lCmd);
 					}
 				}
 			}
 			o_sMsg = sMsg;
 
-			return lReult;
+			return lResult;
 		}
 
 		// 解析要update的 command list 需要用where來判定
@@ -1845,7 +1845,7 @@ namespace CounsellorBL
 		{
 			var blCheck = true;
 			var sMsg = (string)null;
-			var lReault = new List<Command>();
+			var lResult = new List<Command>();
 			if (i_oItems is JArray)
 			{
 				ArsenalInterface ai = null;
@@ -1879,7 +1879,7 @@ namespace CounsellorBL
 
 					if (lcCmds != null && lcCmds.Count > 0)
 					{
-						lReault.AddRange(lcCmds);
+						lResult.AddRange(lcCmds);
 					}
 
 					// 檢測是否修改紀錄, 獲得命令
@@ -1891,7 +1891,7 @@ namespace CounsellorBL
 
 					if (lcSaveLog != null)
 					{
-						lReault.Add(lcSaveLog);
+						lResult.Add(lcSaveLog);
 					}
 
 
@@ -1942,7 +1942,7 @@ namespace CounsellorBL
 					tbWhrNode = new WhereNode(WhereNode.ENodeOperation.EO_And, lw.ToArray());
 
 					var cmd = Command.SetupUpdateCmd(ebData, tbWhrNode);
-					lReault.Add(cmd);
+					lResult.Add(cmd);
 
 					// 是否有採用後續更新post class
 					if (ldgUpdate_PostCommand.Any())
@@ -1977,7 +1977,7 @@ namespace CounsellorBL
 									{
 										break;
 									}
-									lReault.AddRange(cmdAddition);
+									lResult.AddRange(cmdAddition);
 								}
 							}
 						});
@@ -1995,7 +1995,7 @@ namespace CounsellorBL
 
 			o_sMsg = sMsg;
 
-			return lReault;
+			return lResult;
 		}
 
 		// 解析要delete的 command list 需要用where來判定
@@ -2003,7 +2003,7 @@ namespace CounsellorBL
 		{
 			var blCheck = true;
 			var sMsg = (string)null;
-			var lReault = new List<Command>();
+			var lResult = new List<Command>();
 			if (i_oAllItems is JArray)
 			{
 				foreach (JToken j in i_oAllItems as JArray)
@@ -2033,7 +2033,7 @@ namespace CounsellorBL
 					{
 						break;
 					}
-					lReault.Add(lcSaveLog);
+					lResult.Add(lcSaveLog);
 
 					WhereNode t1 = null;
 					var lw = new List<WhereNode>();
@@ -2075,11 +2075,11 @@ namespace CounsellorBL
 						tb.BackTable = _GetEntityType(backupentitytype);
 					}
 					var cmd = Command.SetupDeleteCmd(tb, t1);
-					lReault.Add(cmd);
+					lResult.Add(cmd);
 				}
 			}
 			o_sMsg = sMsg;
-			return lReault;
+			return lResult;
 		}
 
 		/// <summary>
@@ -2243,11 +2243,11 @@ namespace CounsellorBL
 			return re;
 		}
 
-		private static tb_sys_session _getQuestSession(string i_sAccountName)
+		private static tb_sys_session _getGuestSession(string i_sAccountName)
 		{
-			var tbSercher = new tb_sys_user() { account = i_sAccountName };
-			tbSercher.SetFullDirty(null);
-			Command cmd = Command.SetupSelectCmd(tbSercher);
+			var tbSearcher = new tb_sys_user() { account = i_sAccountName };
+			tbSearcher.SetFullDirty(null);
+			Command cmd = Command.SetupSelectCmd(tbSearcher);
 			ArsenalInterface ai = ArsenalDBMgr.GetInst(cmd);
 			tb_sys_user tbUser = ai.RunQuerySingleORM<tb_sys_user>(cmd);
 			var dtNow = DateTime.Now;
@@ -2256,7 +2256,7 @@ namespace CounsellorBL
 
 		protected static string getSessionRoleName(tb_sys_session i_ssSession)
 		{
-			var sReult = (string)null;
+			var sResult = (string)null;
 			if (i_ssSession != null)
 			{
 				QueryJsonElementCollection qje = new QueryJsonElementCollection();
@@ -2278,10 +2278,10 @@ namespace CounsellorBL
 
 				MakeSelectJoinByBlocks(qje, out var cmd);
 				var rolename = ArsenalDBMgr.GetInst(cmd).RunQueryList<tb_sys_role>(cmd);
-				sReult = rolename.Count == 1 ? rolename[0].name : null;
+				sResult = rolename.Count == 1 ? rolename[0].name : null;
 			}
 
-			return sReult;
+			return sResult;
 		}
 
 		/// <summary>
@@ -2359,7 +2359,7 @@ namespace CounsellorBL
 
 		protected DG_GenerateEditCommand dgImportCommandGenerator { get; set; }
 
-		public delegate string DG_PostHandleReadData(CRequestMessage i_crmInput, ArsenalInterface i_aiArsenal, Command i_cCmd, JArray i_jaData, tb_sys_session i_sSessionUser, out object o_oReault);
+		public delegate string DG_PostHandleReadData(CRequestMessage i_crmInput, ArsenalInterface i_aiArsenal, Command i_cCmd, JArray i_jaData, tb_sys_session i_sSessionUser, out object o_oResult);
 
 		protected DG_ExportFile dgGetExportPath { get; set; }
 
