@@ -529,7 +529,7 @@ namespace CounsellorBL
 					{
 						if (i_crm.param["data"] is JObject data && data["items"] is JObject dItem)
 						{
-							dicCaption = (dItem).ToObject<Dictionary<string, object>>();
+							dicCaption = dItem.ToObject<Dictionary<string, object>>();
 						}
 						else
 						{
@@ -595,7 +595,7 @@ namespace CounsellorBL
 									}
 									else
 									{
-										var jsonDicData = (Newtonsoft.Json.Linq.JObject)JsonConvert.DeserializeObject(value);
+										var jsonDicData = (JObject)JsonConvert.DeserializeObject(value);
 										var dicData = jsonDicData.ToObject<Dictionary<string, object>>();
 
 										foreach (var index in dicData.Keys)
@@ -1183,7 +1183,7 @@ namespace CounsellorBL
 							cmdS.UseSQLTrim = true;
 							cmdS.NeedCount = false;
 
-							qRecord = (new QueryResponse(ai.RunQueryDataSet(cmdS), (Dictionary<string, object>)null));
+							qRecord = new QueryResponse(ai.RunQueryDataSet(cmdS), null);
 						}
 					}
 				}
@@ -1575,7 +1575,7 @@ namespace CounsellorBL
 		// 依照jdata把每一牙資料要進dataset
 		protected static List<Command> getQryListCommand(JArray i_jaDataArray, string i_sTbName, out string o_sMsg, Dictionary<string, List<string>> i_aliascols = null, bool i_distinct = false, bool i_bUseFullSelect = false, List<string> i_lColumnName = null, EntityBaseExtension.EColumnFilter i_ecfFilter = EntityBaseExtension.EColumnFilter.ES_NO_CREATE)
 		{
-			var sMsg = (string)null;
+			string sMsg = null;
 			var llc = new List<Command>();
 
 			// 非典型的outer joni: t1 join t2 on t1.uid = t2.uid where t1.xxx
@@ -1639,7 +1639,7 @@ namespace CounsellorBL
 		/// <param name="i_bIsCreate">Is create.</param>
 		protected static string valueAssignment(CRequestMessage i_crmInput, EntityBase ebInsert, JObject jdata, out List<Command> o_lcCmds, Dictionary<string, string> i_dicAddData = null, bool i_bIsCreate = false)
 		{
-			var sMsg = (string)null;
+			string sMsg = null;
 			List<Command> lcCmds = null;
 			if (i_crmInput == null || ebInsert == null)
 			{
@@ -1772,7 +1772,7 @@ namespace CounsellorBL
 		// 用指定entity type & join data & whereparam 來解析要insert的 entity-sql group list
 		protected List<Command> getAddListCommand(CRequestMessage i_crmInput, object i_oAllItems, string i_sTbName, out string o_sMsg)
 		{
-			var sMsg = (string)null;
+			string sMsg = null;
 			var lResult = new List<Command>();
 			if (i_oAllItems is JArray)
 			{
@@ -1844,7 +1844,7 @@ namespace CounsellorBL
 		protected List<Command> getUpdListCommand(CRequestMessage i_crmInput, object i_oItems, string i_sTbName, List<string> i_saUpdKeys, out string o_sMsg)
 		{
 			var blCheck = true;
-			var sMsg = (string)null;
+			string sMsg = null;
 			var lResult = new List<Command>();
 			if (i_oItems is JArray)
 			{
@@ -2002,7 +2002,7 @@ namespace CounsellorBL
 		protected List<Command> getDelListCommand(CRequestMessage i_crmInput, object i_oAllItems, string i_sTbName, List<string> i_saDelKeys, out string o_sMsg)
 		{
 			var blCheck = true;
-			var sMsg = (string)null;
+			string sMsg = null;
 			var lResult = new List<Command>();
 			if (i_oAllItems is JArray)
 			{
@@ -2256,7 +2256,7 @@ namespace CounsellorBL
 
 		protected static string getSessionRoleName(tb_sys_session i_ssSession)
 		{
-			var sResult = (string)null;
+			string sResult = null;
 			if (i_ssSession != null)
 			{
 				QueryJsonElementCollection qje = new QueryJsonElementCollection();
@@ -2563,7 +2563,7 @@ namespace CounsellorBL
 							}
 							else
 							{
-								oData = new QueryResponse(dbrs, (Dictionary<string, object>)null);
+								oData = new QueryResponse(dbrs, null);
 							}
 						}
 

@@ -1,4 +1,5 @@
 using CounsellorBL.BLStructure;
+using CounsellorBL.Common;
 using OT.COM.ArsenalDB;
 using SoldierData.EnterprizeV4;
 
@@ -29,7 +30,7 @@ namespace CounsellorBL.Helper
             tb_sys_uploadlog ulReIns = null;
             // 初始entity的base值
             tb_sys_uploadlog ulQueryCondition = new tb_sys_uploadlog();
-            CounsellorBL.Common.EntityBaseExtension.SetFullDirtyEx(ulQueryCondition, CounsellorBL.Common.EntityBaseExtension.EColumnFilter.ES_NO_SYSTEMCOLUMN);
+            ulQueryCondition.SetFullDirtyEx(EntityBaseExtension.EColumnFilter.ES_NO_SYSTEMCOLUMN);
             // 要比對的值
             tb_sys_uploadlog ulQeuryValues = new tb_sys_uploadlog()
             {

@@ -91,14 +91,14 @@ namespace CounsellorBL.Helper
                     {
                         UploadFiles info = new UploadFiles
                         {
-                            UploadName = ((object)file["name"]).ToString()
+                            UploadName = file["name"].ToString()
                         };
                         string base64 = (string)file["bstring"];
                         int iSplit = base64.IndexOf(',', StringComparison.OrdinalIgnoreCase);
                         info.FileMeta = base64.Substring(0, iSplit);
                         string prefixFileName = generateUploadFolderName(i_crmInput);
                         byte[] bytes = Convert.FromBase64String(base64.Substring(iSplit + 1));
-                        string localFileFullPath = Path.Combine(subFolderName, string.Format(CultureInfo.CurrentCulture, "{0}{1}", prefixFileName, Path.GetExtension(((object)file["name"]).ToString())));
+                        string localFileFullPath = Path.Combine(subFolderName, string.Format(CultureInfo.CurrentCulture, "{0}{1}", prefixFileName, Path.GetExtension(file["name"].ToString())));
                         File.WriteAllBytes(localFileFullPath, bytes);
                         info.FilePath = localFileFullPath;
                         uploadInfo.Add(info);
@@ -106,7 +106,7 @@ namespace CounsellorBL.Helper
                         {
                             uid = Guid.NewGuid().ToString(),
                             module = i_crmInput.module,
-                            name = ((object)file["name"]).ToString(),
+                            name = file["name"].ToString(),
                             path = localFileFullPath.Substring(_fuiInst.RootPath.Length)
                         });
                     }
@@ -114,7 +114,7 @@ namespace CounsellorBL.Helper
                     if (reSuccessIns.Count > 0)
                     {
                         // 執行上傳上傳記錄
-                        System.Collections.Generic.List<OT.COM.ArsenalDB.Command> cmds = new System.Collections.Generic.List<OT.COM.ArsenalDB.Command>();
+                        List<Command> cmds = new List<Command>();
                         foreach (var fileData in ltAllLogs)
                         {
                             cmds.Add(Command.SetupInsertCmd(fileData));
