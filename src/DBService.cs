@@ -1500,16 +1500,16 @@ namespace CounsellorBL
 		/// <param name="i_eb">I eb.</param>
 		public static Dictionary<string, object> EntityToDic(EntityBase i_eb)
 		{
-			var dep = new Dictionary<string, object>();
+			var dicResult = new Dictionary<string, object>();
 			if (i_eb != null)
 			{
 				foreach (PropertyInfo pi in i_eb.GetType().GetProperties())
 				{
-					dep.Add(pi.Name, pi.GetValue(i_eb, null));
+					dicResult.Add(pi.Name, pi.GetValue(i_eb, null));
 				}
 			}
 
-			return dep;
+			return dicResult;
 		}
 
 		/// <summary>

@@ -50,8 +50,7 @@ namespace CounsellorBL
         {
             using (HttpClient client = new HttpClient())
             {
-                string webText = await client.GetStringAsync(i_url).ConfigureAwait(false);
-                return webText;
+                return await client.GetStringAsync(i_url).ConfigureAwait(false);
             }
         }
         /// <summary>
@@ -77,8 +76,7 @@ namespace CounsellorBL
 
                 foreach (Task<string> curTask in ltTask)
                 {
-                    string v = curTask.Result;
-                    retVal.Add(v);
+                    retVal.Add(curTask.Result);
                 }
             }
             return retVal;
@@ -144,8 +142,8 @@ namespace CounsellorBL
 
             foreach (var tCur in ltTypeAll)
             {
-                // Finds relations where the table references itself; the counts are computed and
-                // not used.
+                // Finds relations where the table references itself; the count is computed and not
+                // used.
                 var lForeign = EntityUtil.GetClassAttribute<TableMiscAttribute>(tCur).Data.ForeignRelations.Where(f => f.Value.ForeignTable == tCur.Name).ToList();
                 if (lForeign.Count == 0)
                     continue;
@@ -157,7 +155,6 @@ namespace CounsellorBL
                         if (sCur == keyValuePair.Value.Pars[sCur])
                             nCountTemp++;
                     }
-                    var vvv = keyValuePair.Value.Pars.Keys.Count;
                 }
 
             }
@@ -215,11 +212,11 @@ namespace CounsellorBL
         public List<Tuple<Type,Dictionary<string,object>>> GetTypeFKFromRecursive(List<Type> ltAll, string i_sTable, Dictionary<string, object> i_dicCond, int i_nLevel = 0)
         {
             List<Tuple<Type, Dictionary<string, object>>> retVal = new List<Tuple<Type, Dictionary<string, object>>>();
-            var xx = GetTypeFKFromRecursiveItem(ltAll, i_sTable, i_dicCond);
-            if(xx.Count >0)
+            var ltDependents = GetTypeFKFromRecursiveItem(ltAll, i_sTable, i_dicCond);
+            if(ltDependents.Count >0)
             {
-                retVal.AddRange(xx);
-                foreach (var curType in xx)
+                retVal.AddRange(ltDependents);
+                foreach (var curType in ltDependents)
                 {
                     var subA = GetTypeFKFromRecursive(ltAll, curType.Item1.Name, curType.Item2, i_nLevel+1);
                     retVal.AddRange(subA);
@@ -311,19 +308,19 @@ namespace CounsellorBL
             string sError = null;
             // 檢查欄位
             {
-                QueryJsonElementCollection lFirco = new QueryJsonElementCollection();
+                QueryJsonElementCollection qjcColumns = new QueryJsonElementCollection();
 
-                QueryJsonElement f = lFirco.GetInst();
+                QueryJsonElement f = qjcColumns.GetInst();
                 f.table = "EnterprizeV4.tb_rpt_apicolumn";
                 f.displaycols = new List<string>
                         {
                             "api_uid"
                            , "name"
                         };
-                lFirco.Add(f);
+                qjcColumns.Add(f);
 
                 Command cmd;
-                sError = DBService.MakeSelectJoinByBlocks(lFirco, out cmd);
+                sError = DBService.MakeSelectJoinByBlocks(qjcColumns, out cmd);
                 ArsenalInterface oInter = ArsenalDBMgr.GetInst(cmd, this.GetDefaultSystemColumnInfo());
                 var logs = oInter.RunQueryList<tb_rpt_apicolumn>(cmd);
                 if (cmd.IsSuccess == false)
