@@ -19,7 +19,7 @@ namespace BackEnd.Tests
 {
 	/// <summary>
 	/// The rules that the jobs rest on: the joins of the data layer, its
-	/// transactions, the rows of QueryResponse, Excel reading by cell type, and the helpers of job 22.
+	/// transactions, the rows of QueryResponse, Excel reading by cell type, and the shared helpers.
 	/// </summary>
 	[Collection("BackEnd")]
 	public class DataLayerRulesTests

@@ -13,7 +13,7 @@ using static BackEnd.Tests.BackEndFixture;
 namespace BackEnd.Tests
 {
 	/// <summary>
-	/// Jobs 1 to 8: through the running program, or through the services as the program joins them.
+	/// Through the running program, or through the services as the program joins them.
 	/// </summary>
 	[Collection("BackEnd")]
 	public class ProgramJobsTests

@@ -20,7 +20,7 @@ using static BackEnd.Tests.BackEndFixture;
 namespace BackEnd.Tests
 {
 	/// <summary>
-	/// Jobs 9 to 22: the public calls, against the database and the files.
+	/// The public calls, against the database and the files.
 	/// </summary>
 	[Collection("BackEnd")]
 	public class PublicCallsTests
