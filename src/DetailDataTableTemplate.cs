@@ -163,7 +163,7 @@ namespace CounsellorBL
         private string _EditDetailCommandGeneratorDefault(DBService.DG_GenerateEditCommand i_dgEditor, CRequestMessage i_crmInput, JArray i_jaData, tb_sys_session i_sSessionUser, out List<Command> o_lcCmds, List<string> i_saQryContainKeys)
         {
             List<Command> lcCmds = new List<Command>();
-            string sErrcode = i_dgEditor(i_crmInput, i_jaData, i_sSessionUser, out List<Command> lcDetaiCmds, i_saQryContainKeys);
+            string sErrcode = i_dgEditor(i_crmInput, i_jaData, i_sSessionUser, out List<Command> lcDetailCmds, i_saQryContainKeys);
             if (sErrcode == null)
             {
                 // Master updates are built only after the detail commands succeed, and are
@@ -171,7 +171,7 @@ namespace CounsellorBL
                 sErrcode = getMasterUpdate(i_jaData, i_sSessionUser, out List<Command> lcMasterUpdateCmds);
                 if (sErrcode == null)
                 {
-                    lcCmds.AddRange(lcDetaiCmds);
+                    lcCmds.AddRange(lcDetailCmds);
                     lcCmds.AddRange(lcMasterUpdateCmds);
                 }
             }

@@ -19,29 +19,29 @@ namespace CounsellorBL.BLStructure
         public List<Dictionary<string, object>> Records { get; } =
             new List<Dictionary<string, object>>();
 
-        public QueryResponse(QueryDataSet i_qdsOringinResult,
+        public QueryResponse(QueryDataSet i_qdsOriginResult,
             Dictionary<string, object> i_dicAdditionDataForEveryRow = null)
         {
-            setup(i_qdsOringinResult, i_dicAdditionDataForEveryRow);
+            setup(i_qdsOriginResult, i_dicAdditionDataForEveryRow);
         }
 
         public QueryResponse()
         {
         }
 
-        protected void setup(QueryDataSet i_qdsOringinResult,
+        protected void setup(QueryDataSet i_qdsOriginResult,
             Dictionary<string, object> i_dicAdditionDataForEveryRow = null)
         {
             // A null dataset or one with no tables leaves both counts at 0 and Records empty.
-            if (i_qdsOringinResult != null && i_qdsOringinResult.DATA != null &&
-                i_qdsOringinResult.DATA.Tables.Count > 0)
+            if (i_qdsOriginResult != null && i_qdsOriginResult.DATA != null &&
+                i_qdsOriginResult.DATA.Tables.Count > 0)
             {
-                DataTable dt = i_qdsOringinResult.DATA.Tables[0];
+                DataTable dt = i_qdsOriginResult.DATA.Tables[0];
                 DataColumnCollection dtColumns = dt.Columns;
                 int nSN = 1;
                 // TotalCount is the full match count and can exceed CurrentCount, the rows on this
                 // page.
-                TotalCount = i_qdsOringinResult.Total;
+                TotalCount = i_qdsOriginResult.Total;
                 CurrentCount = dt.Rows.Count;
                 foreach (DataRow dr in dt.Rows)
                 {

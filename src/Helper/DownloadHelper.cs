@@ -32,11 +32,11 @@ namespace CounsellorBL.Helper
             tb_sys_uploadlog ulQueryCondition = new tb_sys_uploadlog();
             ulQueryCondition.SetFullDirtyEx(EntityBaseExtension.EColumnFilter.ES_NO_SYSTEMCOLUMN);
             // 要比對的值
-            tb_sys_uploadlog ulQeuryValues = new tb_sys_uploadlog()
+            tb_sys_uploadlog ulQueryValues = new tb_sys_uploadlog()
             {
                 uid = i_sFileUID
             };
-            Command cmd = Command.SetupSelectCmd(typeof(tb_sys_uploadlog), ulQueryCondition, ulQeuryValues);
+            Command cmd = Command.SetupSelectCmd(typeof(tb_sys_uploadlog), ulQueryCondition, ulQueryValues);
             var dtbData = ArsenalDBMgr.GetInst(cmd).RunQueryList<tb_sys_uploadlog>(cmd);
             if (!cmd.IsSuccess)
             {

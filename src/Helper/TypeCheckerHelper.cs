@@ -7,7 +7,7 @@ namespace CounsellorBL.Helper
     public static class TypeCheckerHelper
     {
         // ushort/short double/float
-        private static readonly Type[] _AllNumberic = new[]
+        private static readonly Type[] _AllNumeric = new[]
         {
             typeof(System.UInt16)
             , typeof(System.Int16)
@@ -39,7 +39,7 @@ namespace CounsellorBL.Helper
         /// </summary>
         public static bool IsNumericType(Type o)
         {
-            return _AllNumberic.Contains(o);
+            return _AllNumeric.Contains(o);
         }
 
         /// <summary>
